@@ -197,6 +197,10 @@ namespace WikiHelpBuilder
                     writerHHP.WriteLine("Display compile progress=No");
                     writerHHP.WriteLine("Full-text search=Yes");
                     writerHHP.WriteLine("Index file=tmp.hhk");
+                    if (!string.IsNullOrEmpty(CHMLanguage))
+                    {
+                        writerHHP.WriteLine("Language=" + CHMLanguage);
+                    }
                     foreach (string optionKey in options.Keys)
                     {
                         writerHHP.WriteLine(string.Format("{0}={1}", optionKey, options[optionKey]));

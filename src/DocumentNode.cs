@@ -52,7 +52,8 @@ namespace WikiHelpBuilder
         }
 
         /// <summary>
-        /// The setter replaces the entry without updating Index or ParentNode on either page.
+        /// The setter detaches the replaced page and gives the new one this position and parent,
+        /// as Insert and RemoveAt do.
         /// </summary>
         public DocumentPage this[int index]
         {
@@ -62,7 +63,11 @@ namespace WikiHelpBuilder
             }
             set
             {
+                m_children[index].Index = DocumentPage.INDEX_NO_PARENT;
+                m_children[index].ParentNode = null;
                 m_children[index] = value;
+                value.Index = index;
+                value.ParentNode = this;
             }
         }
 

@@ -21,7 +21,7 @@ namespace WikiHelpBuilder
         public DocumentPage ParentPage { get { return ParentNode as DocumentPage; } }
 
         /// <summary>
-        /// Steps backward: the previous sibling itself, not that sibling's last descendant, or the
+        /// Steps backward, the inverse of NextPage: the previous sibling's last descendant, or the
         /// parent page when this is the first child.
         /// </summary>
         public DocumentPage PreviousPage
@@ -35,7 +35,12 @@ namespace WikiHelpBuilder
 
                 if (Index > 0)
                 {
-                    return ParentNode[Index - 1];
+                    var page = ParentNode[Index - 1];
+                    while (page.Count > 0)
+                    {
+                        page = page[page.Count - 1];
+                    }
+                    return page;
                 }
                 
                 return ParentPage;
@@ -43,9 +48,8 @@ namespace WikiHelpBuilder
         }
 
         /// <summary>
-        /// Pre-order step: next sibling first, then the first child, then the parent's next page.
-        /// When the next sibling comes first, children are skipped, so a page with both is followed
-        /// by its sibling.
+        /// Pre-order step: the first child, then the next sibling, then the next sibling of the
+        /// nearest ancestor that has one; null after the last page.
         /// </summary>
         public DocumentPage NextPage
         {
@@ -56,17 +60,20 @@ namespace WikiHelpBuilder
                     return null;
                 }
 
-                if (Index < ParentNode.Count - 1)
-                {
-                    return ParentNode[Index + 1];
-                }
-                
                 if (Count > 0)
                 {
                     return this[0];
                 }
 
-                return ParentPage == null ? null : ParentPage.NextPage;
+                for (var page = this; page != null && page.ParentNode != null; page = page.ParentPage)
+                {
+                    if (page.Index < page.ParentNode.Count - 1)
+                    {
+                        return page.ParentNode[page.Index + 1];
+                    }
+                }
+
+                return null;
             }
         }
 
