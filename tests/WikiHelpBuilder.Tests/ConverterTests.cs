@@ -58,7 +58,7 @@ namespace WikiHelpBuilder.Tests
         [InlineData("&ref()", 1, "関数refに必須の引数srcが含まれていません。")]
         [InlineData("&ref(a.png,alt=x)", 1, "関数refには引数altは許されていません。")]
         [InlineData("&ref(a.png,src=b.png)", 1, "関数refの引数srcが重複して指定されています。")]
-        [InlineData("#embed(x){{\ny\n}}", 1 + 2, "関数embedの引数srcが重複して指定されています。")]
+        [InlineData("#embed(x){{\ny\n}}", 3, "関数embedの引数srcが重複して指定されています。")]
         [InlineData("&ref(src=)", 1, "関数refの引数srcの値が空です。")]
         [InlineData("&ref(=a.png)", 1, "関数refの引数名が指定されていません。")]
         public void FailureGivesLine(string text, int lineCount, string message)
