@@ -215,10 +215,10 @@ namespace WikiHelpBuilder
                 var currentFunctionName = (string)null;
                 var currentArgsText = (string)null;
                 var multilineFunctionTerminator = 0;
-                // Only '\n' splits lines, so with CRLF input each line keeps a trailing '\r'; the
-                // block regexes end with \s*$ and still match, but the '\r' stays in captured
-                // text.
-                foreach (var line in page.Text.Split('\n'))
+                var multilineFunctionStartLine = 0;
+                // CRLF is folded to '\n' first, so no line keeps a trailing '\r' and blank lines
+                // are found in CRLF text too.
+                foreach (var line in page.Text.Replace("\r\n", "\n").Split('\n'))
                 {
                     currentLine++;
                     // Inside a multiline function every line is body text and no other markup is
@@ -247,8 +247,8 @@ namespace WikiHelpBuilder
                         else
                         {
                             // Lines are joined with the platform newline without a trailing one,
-                            // so a one-line body has no newline at all.
-                            if (multilineFunctionBodyBuilder.Length != 0)
+                            // so a one-line body has no newline at all; leading blank lines stay.
+                            if (currentLine > multilineFunctionStartLine + 1)
                             {
                                 multilineFunctionBodyBuilder.AppendLine();
                             }
@@ -290,6 +290,7 @@ namespace WikiHelpBuilder
                                 currentFunctionName = match.Groups[1].Value;
                                 currentArgsText = match.Groups[3].Value;
                                 multilineFunctionTerminator = match.Groups[4].Value.Length;
+                                multilineFunctionStartLine = currentLine;
                             }
                             else
                             {
@@ -389,7 +390,7 @@ namespace WikiHelpBuilder
                                             var tag = string.Format("h{0}", match.Groups[1].Length);
                                             htmlWriter.WriteFullBeginTag(tag);
                                             htmlWriter.WriteBeginTag("a");
-                                            htmlWriter.WriteAttribute("name", match.Groups[2].Value);
+                                            htmlWriter.WriteAttribute("name", match.Groups[2].Value, true);
                                             htmlWriter.Write('>');
                                             htmlWriter.Write(ConvertInline(document, page, match.Groups[2].Value,
                                                 htmlFileNameConverter));
@@ -647,10 +648,10 @@ namespace WikiHelpBuilder
                 }
             }
 
-            if (htmlFileNameConverter != null)
+            // A path that ends on the document itself, such as "\" or ".." from a top-level page,
+            // has no file, so the original title comes back as for an unresolved path.
+            if (htmlFileNameConverter != null && currentPage is DocumentPage)
             {
-                // The path ends on the document itself when it is only "\", and that cast to
-                // DocumentPage throws.
                 return htmlFileNameConverter.GetFileName((DocumentPage)currentPage);
             }
             else

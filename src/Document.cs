@@ -310,8 +310,8 @@ namespace WikiHelpBuilder
             if (hhcWriter != null)
             {
                 hhcWriter.WriteLine("<LI> <OBJECT type=\"text/sitemap\">");
-                // The title is written into the attribute without HTML encoding.
-                hhcWriter.WriteLine("<param name=\"Name\" value=\"" + page.Title + "\">");
+                // The title is HTML-encoded, so quotes and '&' in it keep the attribute whole.
+                hhcWriter.WriteLine("<param name=\"Name\" value=\"" + System.Web.HttpUtility.HtmlEncode(page.Title) + "\">");
                 hhcWriter.WriteLine("<param name=\"Local\" value=\"" + htmlFileNameConverter.GetFileName(page) + "\">");
                 hhcWriter.WriteLine("</OBJECT>");
             }
@@ -355,27 +355,29 @@ namespace WikiHelpBuilder
             {
                 ExportHTML(tempDirectory, converter, true, chmPath, options);
 
-                Process process = new Process();
-                process.StartInfo.FileName               = hhcPath;
-                process.StartInfo.WorkingDirectory       = tempDirectory;
-                // tmp.hhp is resolved against WorkingDirectory, the temp folder that ExportHTML
-                // just wrote.
-                process.StartInfo.Arguments              = "tmp.hhp"; 
-                process.StartInfo.CreateNoWindow         = true;
-                process.StartInfo.UseShellExecute        = false;
-                process.StartInfo.RedirectStandardOutput = true;
-                // Output lines reach the caller's handler as they arrive; BeginOutputReadLine must
-                // come after Start.
-                process.OutputDataReceived              += outputDataReceivedEventHandler;
-
-                process.Start();
-                process.BeginOutputReadLine();
-                process.WaitForExit();
-
-                // Exit code 1 is treated as success here, and any other code throws.
-                if (process.ExitCode != 1)
+                using (Process process = new Process())
                 {
-                    throw new Exception(string.Format("hhcが異常終了しました。終了コード: {0}", process.ExitCode));
+                    process.StartInfo.FileName               = hhcPath;
+                    process.StartInfo.WorkingDirectory       = tempDirectory;
+                    // tmp.hhp is resolved against WorkingDirectory, the temp folder that ExportHTML
+                    // just wrote.
+                    process.StartInfo.Arguments              = "tmp.hhp"; 
+                    process.StartInfo.CreateNoWindow         = true;
+                    process.StartInfo.UseShellExecute        = false;
+                    process.StartInfo.RedirectStandardOutput = true;
+                    // Output lines reach the caller's handler as they arrive; BeginOutputReadLine must
+                    // come after Start.
+                    process.OutputDataReceived              += outputDataReceivedEventHandler;
+
+                    process.Start();
+                    process.BeginOutputReadLine();
+                    process.WaitForExit();
+
+                    // Exit code 1 is treated as success here, and any other code throws.
+                    if (process.ExitCode != 1)
+                    {
+                        throw new Exception(string.Format("hhcが異常終了しました。終了コード: {0}", process.ExitCode));
+                    }
                 }
             }
             finally

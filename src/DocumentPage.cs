@@ -155,9 +155,9 @@ namespace WikiHelpBuilder
             // conversion is also replaced.
             html = html.Replace("$(body)",
                 converter == null ? "" : converter.Convert(document, this, htmlFileNameConverter));
-            html = html.Replace("$(title)", Title);
+            html = html.Replace("$(title)", System.Web.HttpUtility.HtmlEncode(Title));
             // Ancestors are listed root first as links, followed by this page's own title
-            // unlinked; titles are not HTML-encoded.
+            // unlinked; titles are HTML-encoded.
             if (html.Contains("$(breadcrumb)"))
             {
                 var parentPages = new List<DocumentPage>();
@@ -172,9 +172,9 @@ namespace WikiHelpBuilder
                         htmlFileNameConverter == null
                         ? parentPage.AbsolutePath
                         : htmlFileNameConverter.GetFileName(parentPage),
-                        parentPage.Title);
+                        System.Web.HttpUtility.HtmlEncode(parentPage.Title));
                 }
-                builder.Append(Title);
+                builder.Append(System.Web.HttpUtility.HtmlEncode(Title));
                 html = html.Replace("$(breadcrumb)", builder.ToString());
             }
             return html;

@@ -39,12 +39,13 @@ namespace WikiHelpBuilder.Tests
         [Theory]
         [InlineData("*Head\n**Sub", "<h1><a name=\"Head\">Head</a></h1>\n<h2><a name=\"Sub\">Sub</a></h2>\n")]
         [InlineData("a\nb\n\nc", "<p>\na<br />\nb</p>\n\n<p>\nc</p>\n")]
+        [InlineData("a\r\nb\r\n\r\nc", "<p>\na<br />\nb</p>\n\n<p>\nc</p>\n")]
         [InlineData("+one\n+-two\n+three", "<ol>\n<li>one<ul>\n<li>two</li>\n</ul>\n</li>\n<li>three</li>\n</ol>\n")]
         [InlineData(">q1\n>>q2\n<<\nafter", "<blockquote>\nq1<blockquote>\nq2</blockquote>\n</blockquote>\n<p>\nafter</p>\n")]
         [InlineData("|a| b | c|\n|1|2|3|", "<table border=\"\">\n<tr><td>a</td><td align=\"center\">b</td><td align=\"right\">c</td></tr>\n"
             + "<tr><td>1</td><td>2</td><td>3</td></tr>\n</table>\n")]
         [InlineData(" x<y\n z\n----", "<pre>x&lt;y\nz</pre>\n<hr />\n")]
-        [InlineData("[[A1]] [[go>..\\C]] [[none]]", "<p>\n<a href=\"about:A\\A1\">A1</a> <a href=\"about:C\">go</a> <a href=\"none\">none</a></p>\n")]
+        [InlineData("[[A1]] [[go>..\\C]] [[none]] [[up>..]]", "<p>\n<a href=\"about:A\\A1\">A1</a> <a href=\"about:C\">go</a> <a href=\"none\">none</a> <a href=\"..\">up</a></p>\n")]
         [InlineData("''s'' '''i''' %%d ''e''%% <&>", "<p>\n<strong>s</strong> <i>i</i> <del>d <strong>e</strong></del> &lt;&amp;&gt;</p>\n")]
         public void MarkupBecomesHtml(string text, string html)
         {
