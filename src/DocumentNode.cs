@@ -130,7 +130,7 @@ namespace WikiHelpBuilder
                 this[i].Index -= 1;
             }
 
-            item.Index = -1;
+            item.Index = DocumentPage.INDEX_NO_PARENT;
             item.ParentNode = null;
 
             return m_children.Remove(item);
