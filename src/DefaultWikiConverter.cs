@@ -212,8 +212,8 @@ namespace WikiHelpBuilder
                 var htmlWriter = new HtmlTextWriter(writer);
                 var tagStack = new Stack<string>();
                 var multilineFunctionBodyBuilder = new StringBuilder();
-                var currentFunctionName = (string)null;
-                var currentArgsText = (string)null;
+                string currentFunctionName = null;
+                string currentArgsText = null;
                 var multilineFunctionTerminator = 0;
                 var multilineFunctionStartLine = 0;
                 // CRLF is folded to '\n' first, so no line keeps a trailing '\r' and blank lines
@@ -605,7 +605,7 @@ namespace WikiHelpBuilder
         {
             var pathes = title.Split('\\');
 
-            var currentPage = (DocumentNode)page;
+            DocumentNode currentPage = page;
             foreach (var path in pathes)
             {
                 if (path == "")
