@@ -38,16 +38,16 @@ namespace WikiHelpBuilder
         {
             if (wikiFunction.TargetWikiConverterTypes != null && wikiFunction.TargetWikiConverterTypes.Count > 0)
             {
-                var flag = false;
+                var isTarget = false;
                 foreach (var type in wikiFunction.TargetWikiConverterTypes)
                 {
                     if (GetType() == type || GetType().IsSubclassOf(type))
                     {
-                        flag = true;
+                        isTarget = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!isTarget)
                 {
                     throw new ArgumentException("この変換器には使用できない関数です。");
                 }
