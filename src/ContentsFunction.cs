@@ -99,12 +99,12 @@ namespace WikiHelpBuilder
 				}
 				else if ((match = s_titleRegex.Match(line)).Success)
 				{
-					int titleLines = match.Groups[1].Length;
+					int titleLevel = match.Groups[1].Length;
 					ContentsItem cursor = contentsItem;
 					
 					// Each extra star goes one level deeper under the last item. For example,
 					// "***A" with no earlier headings creates two unnamed levels, then A.
-					for (int i = 0;  i < titleLines - 1;  ++i)
+					for (int i = 0;  i < titleLevel - 1;  ++i)
 					{
 						if (cursor.Items.Count == 0)
 						{
