@@ -364,13 +364,13 @@ namespace WikiHelpBuilder
                                         }
                                         // Quote levels left after closing: with 3 open and "<<"
                                         // the level drops to 1; closing more than are open throws.
-                                        var terminator = count - match.Groups[1].Value.Length;
-                                        if (terminator < 0)
+                                        var remainingLevel = count - match.Groups[1].Value.Length;
+                                        if (remainingLevel < 0)
                                         {
                                             throw new Exception("ブロック引用レベルを負の値にすることはできません。");
                                         }
 
-                                        while (count > terminator)
+                                        while (count > remainingLevel)
                                         {
                                             if (tagStack.Peek() == "blockquote")
                                             {
@@ -489,9 +489,9 @@ namespace WikiHelpBuilder
                                                     // cell is kept.
                                                     if (match.Groups[1].Value[0] != ',' && cells[cells.Length - 1] == "")
                                                     {
-                                                        var chankedCells = cells;
-                                                        cells = new string[chankedCells.Length - 1];
-                                                        Array.Copy(chankedCells, cells, cells.Length);
+                                                        var splitCells = cells;
+                                                        cells = new string[splitCells.Length - 1];
+                                                        Array.Copy(splitCells, cells, cells.Length);
                                                     }
 
                                                     htmlWriter.WriteFullBeginTag("tr");
