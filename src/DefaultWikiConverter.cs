@@ -14,7 +14,7 @@ namespace WikiHelpBuilder
     /// </summary>
     public class DefaultWikiConverter : WikiConverterBase
     {
-        private const string FUNCITON_KEY_VALUE_SPLITTER = "=";
+        private const string FUNCTION_KEY_VALUE_SPLITTER = "=";
 
         /// <summary>
         /// The leading group gives the heading level: "**Intro" becomes h2. The character after the
@@ -112,11 +112,11 @@ namespace WikiHelpBuilder
                     string key, value;
                     // Only the first '=' splits, so "a=b=c" gives key "a" and value "b=c".
                     // Arguments are split on every ',' so a value can never contain a comma.
-                    if (arg.Contains(FUNCITON_KEY_VALUE_SPLITTER))
+                    if (arg.Contains(FUNCTION_KEY_VALUE_SPLITTER))
                     {
-                        var eqIndex = arg.IndexOf(FUNCITON_KEY_VALUE_SPLITTER);
+                        var eqIndex = arg.IndexOf(FUNCTION_KEY_VALUE_SPLITTER);
                         key = arg.Substring(0, eqIndex).Trim();
-                        value = arg.Substring(eqIndex + FUNCITON_KEY_VALUE_SPLITTER.Length).Trim();
+                        value = arg.Substring(eqIndex + FUNCTION_KEY_VALUE_SPLITTER.Length).Trim();
                     }
                     else
                     {
