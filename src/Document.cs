@@ -75,19 +75,19 @@ namespace WikiHelpBuilder
             xmlDocument.XmlResolver = null;
             xmlDocument.Load(path);
 
-            XmlElement docuentNode = xmlDocument.DocumentElement;
+            XmlElement documentNode = xmlDocument.DocumentElement;
             // A missing template, stylesheet, name, content, title or text element makes
             // SelectSingleNode return null and the load throws partway, after the old content has
             // already been cleared.
-            Template   = docuentNode.SelectSingleNode("template").InnerText;
-            StyleSheet = docuentNode.SelectSingleNode("stylesheet").InnerText;
+            Template   = documentNode.SelectSingleNode("template").InnerText;
+            StyleSheet = documentNode.SelectSingleNode("stylesheet").InnerText;
 
-            foreach (XmlNode pageNode in docuentNode.SelectNodes("page"))
+            foreach (XmlNode pageNode in documentNode.SelectNodes("page"))
             {
                 Add(LoadXMLSub(pageNode));
             }
 
-            foreach (XmlNode attachedDataNode in docuentNode.SelectNodes("attachedData"))
+            foreach (XmlNode attachedDataNode in documentNode.SelectNodes("attachedData"))
             {
                 AttachedData attachedData      = new AttachedData(attachedDataNode.SelectSingleNode("name").InnerText);
                              // Content is stored base64 in the XML; malformed text throws
